@@ -97,6 +97,13 @@ public class GameIdleVideoPlayer : ModelMessageCarer
     /// <summary> 更新二维码 </summary>
     private void UpdateQrcode()
     {
+        bool valid = CommonModel.getInstance().IsDeviceValid;
+        TextDeviceId.text = CommonModel.getInstance().DeviceId;
+        GoQrcode.SetActive(valid);
+        if (valid)
+        {
+            QRCode.Generate(CommonModel.getInstance().QRCodeUrl);
+        }
     }
 
     /// <summary> 随机播放一个游戏视频 </summary>

@@ -29,6 +29,8 @@ namespace module.serialport
 
         public SerialPortKeyHandler()
         {
+            onSerialPortClickHandler += serialPortClickHandler;
+            onSerialPortKeyDownHandler += serialKeyDownHandler;
         }
 
         /// <summary>

@@ -1,0 +1,5 @@
+public enum ChargeSwitchState {
+    none,
+    open,
+    closed
+}

@@ -1,0 +1,1 @@
+public delegate void GameVideoState(int gameId);

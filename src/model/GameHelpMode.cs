@@ -1,0 +1,7 @@
+public enum GameHelpMode
+{
+    none,
+    help,
+    renew,
+    shutdown
+}

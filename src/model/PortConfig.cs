@@ -1,0 +1,6 @@
+// port.json
+public class PortConfig
+{
+    public int ChargePort;
+    public string GameRes;
+}
