@@ -32,7 +32,7 @@ public class CheckUpdate : MonoBehaviour {
 
 
     string SpecifyDomain;
-    Regex DomainReg = new Regex(@"://([\w.]+)");
+    Regex DomainReg = new Regex(@"://([\w.-]+)");
 
     public string BaseHttpUrl {
         get {

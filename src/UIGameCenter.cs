@@ -1270,6 +1270,12 @@ public class UIGameCenter : ModelMessageCarer, IPointerClickHandler
             {
                 break;
             }
+            // The loading mark stays for the game's load time, then the lobby window hides behind the game.
+            if (GameLoading.activeSelf && Time.time - GamePlayStartTime >= CommonModel.getInstance().SelectGameData.time)
+            {
+                GameLoading.SetActive(false);
+                ScreenHelper.HideWindow();
+            }
 
             if (GameProcess.HasExited)
             {

@@ -12,17 +12,28 @@ using Xunit;
 /// <summary> Each test builds the lobby scene from the host in its own settings folder and drives it through Tick. </summary>
 public abstract class LobbyTest : IDisposable
 {
+    public static readonly string Repo = RepoDir();
     public static readonly OperatorServer Server = StartServer();
     static int deviceCount;
     protected readonly string Dir = Directory.CreateTempSubdirectory("lobby").FullName;
     protected readonly string DeviceId = "DEV" + Interlocked.Increment(ref deviceCount);
     protected string ConfigDir => Path.Combine(Dir, "bullfight");
 
+    static string RepoDir([System.Runtime.CompilerServices.CallerFilePath] string path = "") => Path.GetDirectoryName(Path.GetDirectoryName(path));
+
+    public static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
     static OperatorServer StartServer()
     {
-        string stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs"));
-        Environment.SetEnvironmentVariable("PATH", stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
-        var server = new OperatorServer(18080);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        var server = new OperatorServer(FreePort());
         server.Start();
         return server;
     }
@@ -32,7 +43,7 @@ public abstract class LobbyTest : IDisposable
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Dir);
         Environment.SetEnvironmentVariable("SHUTDOWN_LOG", Path.Combine(Dir, "shutdown.log"));
         Directory.CreateDirectory(ConfigDir);
-        foreach (string file in Directory.GetFiles(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../config"))))
+        foreach (string file in Directory.GetFiles(Path.Combine(Repo, "config")))
             File.Copy(file, Path.Combine(ConfigDir, Path.GetFileName(file)));
         Settings("config_play.json", play => { play["deviceId"] = DeviceId; play["server"] = Server.BaseUrl; });
         Settings("port.json", port => port["GameRes"] = Path.Combine(Dir, "GameRes"));
@@ -40,14 +51,14 @@ public abstract class LobbyTest : IDisposable
         // Singletons of the lobby's code start again with each scene.
         foreach (Type type in typeof(CommonModel).Assembly.GetTypes())
             foreach (FieldInfo f in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-                if (!f.IsInitOnly && !f.IsLiteral && (f.FieldType == type || typeof(UnityEngine.Object).IsAssignableFrom(f.FieldType)))
+                if (!f.IsInitOnly && !f.IsLiteral && (f.FieldType == type || typeof(UnityEngine.Object).IsAssignableFrom(f.FieldType) || typeof(Delegate).IsAssignableFrom(f.FieldType)))
                     f.SetValue(null, null);
     }
 
-    protected void Settings(string file, Action<JObject> change)
+    protected void Settings(string file, Action<JToken> change)
     {
         string path = Path.Combine(ConfigDir, file);
-        JObject json = JObject.Parse(File.ReadAllText(path));
+        JToken json = JToken.Parse(File.ReadAllText(path));
         change(json);
         File.WriteAllText(path, json.ToString());
     }

@@ -1,0 +1,35 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+public class LobbyTests : LobbyTest
+{
+    [Fact]
+    public void TabsListsAndSelectionFollowInput()
+    {
+        Start();
+        Frames(5);
+        string dump = PlayerLoop.Dump();
+        foreach (string tab in new[] { "推荐游戏", "角色扮演", "体育竞技", "休闲娱乐", "驾驶竞技", "格斗游戏", "冒险解密", "恐怖游戏", "亲子寻宝" })
+            Assert.Contains("text=\"" + tab + "\"", dump);
+        Assert.Contains("龙之谷传说", dump);
+        Assert.Contains("街头篮球", dump);
+        Assert.DoesNotContain("水果忍者", dump);
+
+        Input.SetAxis("Horizontal", 1);
+        Frames(1);
+        Input.SetAxis("Horizontal", 0);
+        Assert.False(Find<GameItem>("GameItem").Selected);
+        Assert.True(Find<GameItem>("GameItem(Clone)").Selected);
+
+        Input.SetKeyDown(KeyCode.JoystickButton5);
+        Frames(1);
+        dump = PlayerLoop.Dump();
+        Assert.Contains("ToggleOther on", dump);
+        Assert.Contains("龙之谷传说", dump);
+        Assert.DoesNotContain("街头篮球", dump);
+    }
+}
