@@ -53,6 +53,8 @@ public abstract class LobbyTest : IDisposable
             foreach (FieldInfo f in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 if (!f.IsInitOnly && !f.IsLiteral && (f.FieldType == type || typeof(UnityEngine.Object).IsAssignableFrom(f.FieldType) || typeof(Delegate).IsAssignableFrom(f.FieldType)))
                     f.SetValue(null, null);
+                else if (f.GetValue(null) is System.Collections.IDictionary cache)
+                    cache.Clear();
     }
 
     protected void Settings(string file, Action<JToken> change)
@@ -90,7 +92,7 @@ public abstract class LobbyTest : IDisposable
     {
         Until(() => Model.IsDeviceValid);
         new System.Net.Http.HttpClient().GetAsync(Model.QRCodeUrl).Result.EnsureSuccessStatusCode();
-        Until(() => Model.User != null, 1f);
+        Until(() => Model.User != null);
     }
 
     protected static string Capture(Action action)

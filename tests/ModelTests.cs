@@ -24,7 +24,7 @@ public class ModelTests : LobbyTest
         File.WriteAllBytes(Path.Combine(ConfigDir, "logo.png"), png);
         File.WriteAllBytes(Path.Combine(ConfigDir, "contact.png"), png);
         Start();
-        Frames(3);
+        Frames(11);
         string[] days = { "星期日", "星期一", "星期二", "星期三", "星期四", "星期五", "星期六" };
         Assert.Equal(days[(int)DateTime.Now.DayOfWeek], Text("TextDate"));
         Assert.Equal(DateTime.Now.ToString("HH:mm"), Text("TextSystemTime"));

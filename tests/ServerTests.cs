@@ -17,7 +17,7 @@ public class ServerTests : LobbyTest
         Start();
         Until(() => Find<RawImage>("QrCode").texture != null);
         Http.GetAsync(Model.QRCodeUrl).Result.EnsureSuccessStatusCode();
-        Until(() => GameObject.Find("TextPlayerName") != null, 1f);
+        Until(() => GameObject.Find("TextPlayerName") != null);
         float since = Time.time;
         Assert.Equal(Model.User.nickname, Text("TextPlayerName"));
         Assert.Null(GameObject.Find("GoLoginTip"));
@@ -26,7 +26,7 @@ public class ServerTests : LobbyTest
         string log = Capture(() => Frames(160, 1f));
         Assert.True(log.Split("AudioSource: play hint").Length - 1 >= 7);
         Assert.NotNull(Model.User);
-        Until(() => Model.User == null, 1f);
+        Until(() => Model.User == null);
         Assert.InRange(Time.time - since, 175, 185);
         Assert.NotNull(GameObject.Find("GoLoginTip"));
     }
@@ -37,18 +37,18 @@ public class ServerTests : LobbyTest
         Start();
         SignIn();
         Server.GiveTime(DeviceId, 3600);
-        Until(() => Model.SaveTime > 0, 1f);
+        Until(() => Model.SaveTime > 0);
         float since = Time.time;
         Frames(170, 1f);
         Assert.NotNull(Model.User);
-        Until(() => Model.User == null, 1f);
+        Until(() => Model.User == null);
         Assert.InRange(Time.time - since, 180, 190);
     }
 
     [Fact]
     public void PaidTimeCountsDownIsChargedAndClosesTheGame()
     {
-        string exe = Path.Combine(Dir, "D:", "game.sh");
+        string exe = Path.Combine(Dir, "D:", "paid.sh");
         Directory.CreateDirectory(Path.GetDirectoryName(exe));
         File.WriteAllText(exe, "#!/bin/sh\nwhile true; do sleep 1; done\n");
         File.SetUnixFileMode(exe, (UnixFileMode)0x1ed);
@@ -56,14 +56,14 @@ public class ServerTests : LobbyTest
         Start();
         SignIn();
         Server.GiveTime(DeviceId, 70);
-        Until(() => Model.SaveTime > 0, 1f);
-        Input.SetKeyDown(KeyCode.Return);
-        Frames(1);
+        Until(() => Model.SaveTime > 0);
+        PlayerLoop.Click("GameItem");
+        Assert.NotNull(GameObject.Find("GameInfo"));
         Input.SetKeyDown(KeyCode.Return);
         Frames(1);
         Assert.NotNull(GameObject.Find("GameLoading"));
         Until(() => GameObject.Find("GameLoading") == null);
-        Frames(20, 0.5f);
+        Frames(30, 0.5f);
         Assert.NotNull(GameObject.Find("GameHelp"));
         Assert.Equal(GameHelpMode.renew, Model.HelpMode);
         Until(() => Model.User.saveTime == 40);
@@ -73,7 +73,7 @@ public class ServerTests : LobbyTest
         Assert.Null(GameObject.Find("GameLoading"));
         Assert.Null(GameObject.Find("GameHelp"));
         Assert.Equal("00:00:00", Text("TextRemainsTime"));
-        Assert.Empty(Process.GetProcessesByName("game.sh"));
+        Assert.Empty(Process.GetProcessesByName("paid.sh"));
     }
 
     [Fact]
@@ -85,7 +85,7 @@ public class ServerTests : LobbyTest
         Until(() => Model.IsDeviceValid);
         Assert.Contains("街头篮球", PlayerLoop.Dump());
         Http.GetAsync(Server.BaseUrl + "invalid?id=" + DeviceId + "&ids=2").Result.EnsureSuccessStatusCode();
-        Until(() => Model.InvalidGames.Contains(2), 1f);
+        Until(() => Model.InvalidGames.Contains(2));
         Assert.DoesNotContain("街头篮球", PlayerLoop.Dump());
         Assert.Equal(new[] { "2" }, PlayerRefUtils.GetInvalidGames());
         Until(() => !File.Exists(icon));
