@@ -65,7 +65,7 @@ namespace UnityEngine
             {
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsNotSerialized || typeof(Events.UnityEventBase).IsAssignableFrom(f.FieldType) || !(own || f.IsPublic || f.IsDefined(typeof(SerializeField))))
+                    if (f.IsDefined(typeof(NonSerializedAttribute)) || typeof(Events.UnityEventBase).IsAssignableFrom(f.FieldType) || !(own || f.IsPublic || f.IsDefined(typeof(SerializeField))))
                         continue;
                     object value = f.GetValue(from);
                     if (value is Object o && map.TryGetValue(o, out Object mapped))
@@ -226,7 +226,7 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        internal bool awoken, live, started;
+        internal bool awoken, live, startCalled;
         private bool enabledField = true;
 
         public bool enabled

@@ -27,14 +27,14 @@ namespace UnityEngine
             Input.BeginFrame();
             foreach (Behaviour b in behaviours.ToList())
             {
-                if (b.live && !b.started)
+                if (b.live && !b.startCalled)
                 {
-                    b.started = true;
+                    b.startCalled = true;
                     b.Call("Start");
                 }
             }
             foreach (Behaviour b in behaviours.ToList())
-                if (b.live && b.started)
+                if (b.live && b.startCalled)
                     b.Call("Update");
             DG.Tweening.Tween.UpdateAll();
             foreach (Coroutine c in coroutines.ToList())
