@@ -14,9 +14,6 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        /// <summary> RGBA bytes of the decoded image. </summary>
-        public byte[] pixels;
-
         public Texture2D(int width, int height)
         {
             this.width = width;
@@ -30,7 +27,6 @@ namespace UnityEngine
                 ImageResult image = ImageResult.FromMemory(data, ColorComponents.RedGreenBlueAlpha);
                 width = image.Width;
                 height = image.Height;
-                pixels = image.Data;
                 return true;
             }
             catch (Exception)
@@ -70,8 +66,6 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour
     {
-        public AudioClip clip;
-
         public void PlayOneShot(AudioClip clip) => Console.WriteLine("AudioSource: play " + clip.name);
     }
 

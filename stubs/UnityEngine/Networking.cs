@@ -41,8 +41,6 @@ namespace UnityEngine.Networking
         private byte[] upload;
         public Result result { get; private set; }
         public string error { get; private set; }
-        public long responseCode { get; private set; }
-        public ulong downloadedBytes { get; private set; }
 
         public UnityWebRequest(string url, string method)
         {
@@ -65,17 +63,15 @@ namespace UnityEngine.Networking
                     if (upload != null)
                         request.Content = new ByteArrayContent(upload);
                     using HttpResponseMessage response = await client.SendAsync(request);
-                    responseCode = (long)response.StatusCode;
                     byte[] body = await response.Content.ReadAsByteArrayAsync();
                     if (response.IsSuccessStatusCode)
                     {
                         downloadHandler.Receive(body);
-                        downloadedBytes = (ulong)body.Length;
                         result = Result.Success;
                     }
                     else
                     {
-                        error = "HTTP/1.1 " + responseCode + " " + response.ReasonPhrase;
+                        error = "HTTP/1.1 " + (int)response.StatusCode + " " + response.ReasonPhrase;
                         result = Result.ProtocolError;
                     }
                 }

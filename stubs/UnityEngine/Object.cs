@@ -321,8 +321,6 @@ namespace UnityEngine
             if (routine != null)
                 routine.done = true;
         }
-
-        public new void StopAllCoroutines() => base.StopAllCoroutines();
     }
 
     public class YieldInstruction { }
