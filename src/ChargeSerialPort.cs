@@ -1,6 +1,7 @@
 using common;
 using cnComm;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using UnityEngine;
@@ -10,7 +11,7 @@ public class ChargeSerialPort : MonoBehaviour {
     private Thread readThread;
     private ISerialConnection serialPort;
     private int FailureTimes;
-    Queue<byte[]> packs = new Queue<byte[]>();
+    ConcurrentQueue<byte[]> packs = new ConcurrentQueue<byte[]>();
     private bool readEnable = false;
     private bool LogEnable = true;
     private List<string> WaitingForSendDataList = new List<string>();
@@ -84,7 +85,7 @@ public class ChargeSerialPort : MonoBehaviour {
         readEnable = false;
         if (readThread != null) {
             try {
-                readThread.Abort();
+                readThread.Join();
             } catch {
 
             }
@@ -102,8 +103,8 @@ public class ChargeSerialPort : MonoBehaviour {
     }
 
     void Update() {
-        while (packs.Count > 0) {
-            byte[] pack = packs.Dequeue();
+        byte[] pack;
+        while (packs.TryDequeue(out pack)) {
             //A00101A2  ON A00100A1   OFF
             string hexStr = StringUtils.bytesToHexString(pack, "");
             switch (hexStr) {
@@ -206,6 +207,9 @@ public class ChargeSerialPort : MonoBehaviour {
 
     void OnApplicationQuit() {
         CloseSwitch();
+        if (WaitingForSendDataList.Contains(CLOSE_PORT_1)) {
+            serialPort.send(StringUtils.hexStringToBytes(CLOSE_PORT_1));
+        }
         Close();
         if (LogEnable) {
             Log.Instance.Info("断开充电端口");

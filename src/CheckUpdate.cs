@@ -98,7 +98,7 @@ public class CheckUpdate : MonoBehaviour {
     IEnumerator LoopCheckUpdateVersion(UpdateMode mode) {
         var checkVerUrl = Path.Combine(UpdateVersionBaseUrl, "version.json");
         Log.Instance.Info("当前版本:v" + UpdateUtil.CurrentVersion);
-        var requestVersion = UnityWebRequest.Get(checkVerUrl);
+        using var requestVersion = UnityWebRequest.Get(checkVerUrl);
         yield return requestVersion.SendWebRequest();
         UpdateVersion updateVersion = null;
         if (requestVersion.result == UnityWebRequest.Result.Success) {
@@ -112,12 +112,11 @@ public class CheckUpdate : MonoBehaviour {
         } else if (!string.IsNullOrEmpty(requestVersion.error)) {
             Log.Instance.Info("检查版本出错:" + requestVersion.error);
         }
-        if (updateVersion == null) {
+        if (updateVersion == null || !Version.TryParse(updateVersion.version, out Version remoteVer)) {
             AddTimer();
             yield break;
         }
         var currVer = new Version(UpdateUtil.CurrentVersion);
-        var remoteVer = new Version(updateVersion.version);
         var checkVer = remoteVer;
         if (mode == UpdateMode.testUpdate && !string.IsNullOrEmpty(updateVersion.testVersion)) {
             checkVer = new Version(updateVersion.testVersion);
@@ -170,7 +169,7 @@ public class CheckUpdate : MonoBehaviour {
         }
         Log.Instance.Info(string.Format("发现新版本v{0},检查更新包...", checkVer.ToString()));
         var checkUpdateUrl = Path.Combine(UpdateVersionBaseUrl, string.Format("{0}/hash.json", checkVer.ToString()));
-        var requestHash = UnityWebRequest.Get(checkUpdateUrl);
+        using var requestHash = UnityWebRequest.Get(checkUpdateUrl);
         string hashFileName = "hash.json";
         string tempHashLocalPath = Path.Combine(Application.temporaryCachePath, hashFileName);
         requestHash.downloadHandler = new DownloadHandlerFile(tempHashLocalPath);
@@ -472,7 +471,7 @@ public class CheckUpdate : MonoBehaviour {
     bool IsCommonGameFolder(int gameId, string path, List<GameSetting> allGameList) {
         for (int i = 0; i < allGameList.Count; i++) {
             if (allGameList[i].id != gameId) {
-                if (allGameList[i].exe.StartsWith(path)) {
+                if (allGameList[i].exe.Replace("\\", "/").StartsWith(path)) {
                     return true;
                 }
             }

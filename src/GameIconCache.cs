@@ -35,8 +35,8 @@ public class GameIconCache
             return IconDict[gameId];
         }
 
-        // A missing file or failed read is not cached, so later calls retry the disk and return
-        // null meanwhile.
+        // A missing file, failed read or undecodable image is not cached, so later calls retry the
+        // disk and return null meanwhile.
         string iconPath = Path.Combine(GameResPath, $"{gameId}.jpg");
         // 如果没有提前加载则需要从硬盘读取
         if (File.Exists(iconPath))
@@ -53,7 +53,10 @@ public class GameIconCache
                 // LoadImage replaces the 384x216 size and format with those of the decoded JPG, so
                 // the constructor size is only a placeholder.
                 Texture2D texture = new Texture2D(384, 216);
-                texture.LoadImage(bytes);
+                if (!texture.LoadImage(bytes))
+                {
+                    return null;
+                }
                 IconDict[gameId] = texture;
                 return texture;
             }

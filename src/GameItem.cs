@@ -72,7 +72,9 @@ public class GameItem : MonoBase
     private void OnDisable()
     {
         // Hiding and unsubscribing here stops a disabled item from reacting to later starts on the
-        // shared player.
+        // shared player; it is no longer selected, so selecting it again replays the video.
+        selected = false;
+        GoSelected.SetActive(false);
         RawimgVideo.texture = null;
         RawimgVideo.gameObject.SetActive(false);
         GameVideoPlayer.Instance.OnGameVideoStarted -= OnGameVideoStarted;

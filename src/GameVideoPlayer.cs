@@ -51,6 +51,12 @@ public class GameVideoPlayer : MonoBehaviour
         CommonModel.getInstance().UpdateModel("VIDEO_PLAYER_START");
     }
 
+    private void OnDestroy()
+    {
+        if (player.targetTexture != null)
+            RenderTexture.ReleaseTemporary(player.targetTexture);
+    }
+
     /// <summary> 视频结束回调 </summary>
     private void OnVideoEnded(VideoPlayer source)
     {

@@ -1349,8 +1349,8 @@ public class UIGameCenter : ModelMessageCarer, IPointerClickHandler
             if(!GameProcess.HasExited)
             {
                 GameProcess.Kill();
-                GameProcess.Close();
             }
+            GameProcess.Close();
 
             GameProcess = null;
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using module.role;
 using module.serialport;
@@ -36,8 +37,11 @@ public class DeviceTests : LobbyTest
             Server.GiveTime(DeviceId, 600);
             Until(() => Logged().Contains("充电口开启成功"), 0.25f);
             Assert.True(Got("A00101A2"));
+            int closes;
+            lock (received) closes = received.Count(c => c == "A00100A1");
             Application.Quit();
             Frames(1);
+            Assert.True(SpinWait.SpinUntil(() => { lock (received) return received.Count(c => c == "A00100A1") > closes; }, 5000));
         }
         finally
         {
@@ -55,6 +59,9 @@ public class DeviceTests : LobbyTest
         Frames(30, 1f);
         Assert.Contains("充电端口持续无响应,尝试重新打开端口", Logged());
         Assert.DoesNotContain("充电口关闭成功", Logged());
+        int threads = Process.GetCurrentProcess().Threads.Count;
+        Frames(150, 1f); // twenty more reopens leave no old read thread behind
+        Assert.InRange(Process.GetCurrentProcess().Threads.Count, 0, threads + 5);
     }
 
     [Fact]

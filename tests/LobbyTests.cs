@@ -31,6 +31,12 @@ public class LobbyTests : LobbyTest
         Assert.Null(GameObject.Find("RawimgVideo"));
         Frames(1);
         Assert.NotNull(GameObject.Find("RawimgVideo"));
+        GameItem clone = Find<GameItem>("GameItem(Clone)");
+        clone.gameObject.SetActive(false);
+        clone.gameObject.SetActive(true);
+        clone.Selected = true;
+        Frames(1);
+        Assert.NotNull(GameObject.Find("RawimgVideo"));
         PlayerLoop.Click("GameItem");
         Assert.True(Find<GameItem>("GameItem").Selected);
 

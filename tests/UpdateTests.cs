@@ -126,19 +126,22 @@ public class UpdateTests : LobbyTest, IDisposable
     public void SavedInvalidGamesAreDeletedAtStartAndFailuresSavedAgain()
     {
         string games = Path.Combine(Dir, "games"), appData = Path.Combine(Dir, "appData1"), res = Path.Combine(Dir, "GameRes");
-        foreach (string d in new[] { Path.Combine(games, "g1", "Data"), Path.Combine(games, "g2"), appData })
+        foreach (string d in new[] { Path.Combine(games, "g1", "one"), Path.Combine(games, "g1", "five"), Path.Combine(games, "g2"), appData })
             Directory.CreateDirectory(d);
-        foreach (string f in new[] { Path.Combine(games, "g1", "g1.exe"), Path.Combine(appData, "a"), Path.Combine(res, "1.jpg"), Path.Combine(res, "1.mp4"), Path.Combine(res, "2.jpg") })
+        foreach (string f in new[] { Path.Combine(games, "g1", "one", "g1.exe"), Path.Combine(appData, "a"), Path.Combine(res, "1.jpg"), Path.Combine(res, "1.mp4"), Path.Combine(res, "2.jpg") })
             File.WriteAllText(f, "");
         // Game 3's folder resolves to /proc/self, which nobody (root included) can delete; game 4 only makes /proc a shared folder.
         // Every exe shares its folders with another game's, so no game folder resolves above the test's folder.
-        File.WriteAllText(Path.Combine(ConfigDir, "config_setting.json"), new JArray(Game(1, games + "/g1/g1.exe", appData),
-            Game(2, games + "/g2/g2.exe"), Game(3, "/proc/self/g3.exe"), Game(4, "/proc/shared/g4.exe")).ToString());
+        // Game 5's exe, written with backslashes, makes g1 a shared folder.
+        File.WriteAllText(Path.Combine(ConfigDir, "config_setting.json"), new JArray(Game(1, games + "/g1/one/g1.exe", appData),
+            Game(2, games + "/g2/g2.exe"), Game(3, "/proc/self/g3.exe"), Game(4, "/proc/shared/g4.exe"),
+            Game(5, (games + "/g1/five/g5.exe").Replace("/", "\\"))).ToString());
         PlayerRefUtils.SetInvalidGames(new List<int> { 1, 3 });
         Start();
         Frames(80);
         Assert.False(File.Exists(Path.Combine(res, "1.jpg")) || File.Exists(Path.Combine(res, "1.mp4")));
-        Assert.False(Directory.Exists(appData) || Directory.Exists(Path.Combine(games, "g1")));
+        Assert.False(Directory.Exists(appData) || Directory.Exists(Path.Combine(games, "g1", "one")));
+        Assert.True(Directory.Exists(Path.Combine(games, "g1", "five")));
         Assert.True(Directory.Exists(Path.Combine(games, "g2")) && File.Exists(Path.Combine(res, "2.jpg")));
         Assert.Contains("Delete Game Fail:3", Logged());
         Assert.Equal(new[] { "3" }, PlayerRefUtils.GetInvalidGames());
