@@ -45,7 +45,7 @@ public class UIGameCenter : ModelMessageCarer, IPointerClickHandler
     List<Toggle> ToggleTabList = new List<Toggle>();
     private GridLayoutGroup Layout;
     private List<GameItem> GameList ;
-    private int ChargeUpdateInteral = Mathf.Max(0, 50);
+    private int ChargeUpdateInteral = 50;
     private string[] DateNames = new string[] { "星期日", "星期一", "星期二", "星期三", "星期四", "星期五", "星期六"};
     private string[] TabNames = new string[] { "推荐游戏", "角色扮演" , "体育竞技" , "休闲娱乐" , "驾驶竞技"  , "格斗游戏" , "冒险解密"  , "恐怖游戏"  , "亲子寻宝"  };
     private float AwakeTime;
@@ -230,9 +230,9 @@ public class UIGameCenter : ModelMessageCarer, IPointerClickHandler
     private void UpdateSystemTime()
     {
         var now = DateTime.Now;
-        // DayOfWeek's hash code is its enum value, 0 for Sunday through 6 for Saturday, which
-        // matches the order of DateNames.
-        TextDate.text = DateNames[now.DayOfWeek.GetHashCode()];
+        // DayOfWeek runs from 0 for Sunday through 6 for Saturday, which matches the order of
+        // DateNames.
+        TextDate.text = DateNames[(int)now.DayOfWeek];
         TextSystemTime.text = now.ToString("HH:mm");
     }
 
@@ -576,10 +576,8 @@ public class UIGameCenter : ModelMessageCarer, IPointerClickHandler
     private void InitGameTab()
     {
 
-        List<string> dataList = new List<string>(TabNames);
-
         Transform parent = ToggleRecomment.transform.parent;
-        for (int i = 0; i < dataList.Count; i++)
+        for (int i = 0; i < TabNames.Length; i++)
         {
             Toggle cell = null;
             // Existing children under the tab parent are reused in order, and extra toggles are
@@ -594,7 +592,7 @@ public class UIGameCenter : ModelMessageCarer, IPointerClickHandler
             }
 
             cell.onValueChanged.AddListener(OnTabToggleValueChanged);
-            cell.GetComponentInChildren<Text>().text = dataList[i];
+            cell.GetComponentInChildren<Text>().text = TabNames[i];
             ToggleTabList.Add(cell);
         }
     }
@@ -607,10 +605,7 @@ public class UIGameCenter : ModelMessageCarer, IPointerClickHandler
         }
         // Any toggle turning on triggers this. The index is taken from whichever toggle is on, not
         // from the sender, and events with value false are ignored so a switch is handled once.
-        int selectedIndex = ToggleTabList.FindIndex(toggle => {
-         return toggle.isOn;
-        });
-        CurrentTabIndex = selectedIndex;
+        CurrentTabIndex = ToggleTabList.FindIndex(toggle => toggle.isOn);
         CurrentGameIndex = 0;
 
         UpdateGameList();
@@ -1086,7 +1081,7 @@ public class UIGameCenter : ModelMessageCarer, IPointerClickHandler
 
     public void OnPointerClick(PointerEventData eventData)
     {
-        GameObject go = (GameObject)eventData.pointerCurrentRaycast.gameObject;
+        GameObject go = eventData.pointerCurrentRaycast.gameObject;
         if (go.CompareTag("Target"))
         {
             GameItem cell = go.GetComponent<GameItem>();
