@@ -62,7 +62,7 @@ public class ChargeSerialPort : MonoBehaviour {
         if (!readThread.IsAlive) {
             readEnable = true;
             readThread.Start();
-        };
+        }
     }
 
     private void readThreadUpdate() {
